@@ -169,6 +169,16 @@ namespace SerialDebugger3
             catch (SocketException e)
             {
                 Console.WriteLine("受信エラー({0}/{1})", e.Message, e.ErrorCode);
+                // 受信再開 (閉じたポートへの送信後の接続リセットなどで受信を止めない)
+                try
+                {
+                    udpClient.BeginReceive(new AsyncCallback(ReceiveCallback), udpClient);
+                }
+                catch (ObjectDisposedException)
+                {
+                    Console.WriteLine("Socketは閉じられています。");
+                    recievePort = -1;
+                }
                 return;
             }
             catch (ObjectDisposedException)
@@ -193,7 +203,15 @@ namespace SerialDebugger3
             recvQue.Enqueue(recvBytes);
 
             // 受信再開
-            udpClient.BeginReceive(new AsyncCallback(ReceiveCallback), udpClient);
+            try
+            {
+                udpClient.BeginReceive(new AsyncCallback(ReceiveCallback), udpClient);
+            }
+            catch (ObjectDisposedException)
+            {
+                Console.WriteLine("Socketは閉じられています。");
+                recievePort = -1;
+            }
         }
         //--------------
         // メッセージ送信

@@ -34,6 +34,13 @@ public class UdpSenderTests
         Assert.True(a.alived && b.alived);
         Assert.True(a.SendMesssage("hello"));
         Assert.Equal("hello", Encoding.UTF8.GetString(Receive(b, 1).Single()));
+
+        // 閉じたポートへの送信で受信がエラー終了しても受信を続ける
+        b.udpClient.Connect("127.0.0.1", 42100);
+        b.udpClient.Send(new byte[] { 1 }, 1);
+        b.udpClient.Connect("127.0.0.1", 42101);
+        Assert.True(a.SendMesssage("again"));
+        Assert.Equal("again", Encoding.UTF8.GetString(Receive(b, 1).Single()));
         a.Close();
         b.Close();
 
