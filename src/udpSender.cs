@@ -36,7 +36,6 @@ namespace SerialDebugger3
             localPort = Localport;
             recievePort = -1;
             targetPort = Targetport;
-            targetPort = targetPort;
             recieveAddress = "";
             string err_str;
 
