@@ -126,7 +126,7 @@ namespace SerialDebugger3
             try
             {
                 // 開始
-                string targetIP = IpFromHostName(TargetIpString);
+                IpFromHostName(TargetIpString);
             }
             catch (Exception e)
             {
@@ -160,7 +160,6 @@ namespace SerialDebugger3
             UdpClient udpClient = (UdpClient)ar.AsyncState;
             IPEndPoint remoteEP = null;
             byte[] recvBytes;
-            string recvData;
             try
             {
                 recvBytes = udpClient.EndReceive(ar, ref remoteEP);
@@ -192,10 +191,6 @@ namespace SerialDebugger3
             // or the socket is closed.
             recievePort = remoteEP.Port;
             recieveAddress = remoteEP.Address.ToString();
-            recvData = Encoding.UTF8.GetString(recvBytes);
-
-            var consoleMessage = string.Format("[{0} ({1})] > {2}", remoteEP.Address, remoteEP.Port, recvData);
-            var consoleMessageStart = string.Format("[{0}", remoteEP.Address);
 
             // Runs on a socket I/O thread while GetQue reads on another; the concurrent queue lets
             // both touch it without a lock, and each datagram stays one array entry.
