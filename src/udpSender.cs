@@ -168,15 +168,7 @@ namespace SerialDebugger3
             {
                 Console.WriteLine("受信エラー({0}/{1})", e.Message, e.ErrorCode);
                 // 受信再開 (閉じたポートへの送信後の接続リセットなどで受信を止めない)
-                try
-                {
-                    udpClient.BeginReceive(new AsyncCallback(ReceiveCallback), udpClient);
-                }
-                catch (ObjectDisposedException)
-                {
-                    Console.WriteLine("Socketは閉じられています。");
-                    recievePort = -1;
-                }
+                RestartReceive(udpClient);
                 return;
             }
             catch (ObjectDisposedException)
@@ -197,6 +189,12 @@ namespace SerialDebugger3
             recvQue.Enqueue(recvBytes);
 
             // 受信再開
+            RestartReceive(udpClient);
+        }
+
+        // 受信再開 (閉じられていれば終了)
+        private void RestartReceive(UdpClient udpClient)
+        {
             try
             {
                 udpClient.BeginReceive(new AsyncCallback(ReceiveCallback), udpClient);
